@@ -229,7 +229,7 @@ namespace CybeRo
 
                 try
                 {
-                    // Patches are registered under the mod GUID, so UnpatchSelf in OnDestroy
+                    // Patches are registered under the mod GUID, so UnpatchAll(ModGuid) in OnDestroy
                     // removes only this plugin's patches.
                     _harmony = new Harmony(ModGuid);
                     _caretakerPatchInstalled = CaretakerDeliverFirst.Install(_harmony);
@@ -251,8 +251,8 @@ namespace CybeRo
 
                 // A forced refresh bridges drawers at once instead of waiting for the first Update
                 // interval.
-                Bridge.Refresh(force: true);
-                if (_betterOrganisationInstalled) BetterOrganisationRules.Refresh(force: true);
+                Bridge.Refresh(forceSummary: true);
+                if (_betterOrganisationInstalled) BetterOrganisationRules.Refresh(forceSummary: true);
                 Logger.LogInfo(ModName + " " + ModVersion + " loaded.");
                 Logger.LogInfo("Expected Solbero log: compatible ItemDrawers API detected; sorting and supply access enabled.");
             }
@@ -285,8 +285,8 @@ namespace CybeRo
                     _loadingScreenConfigPatchInstalled = BetrValheimLoadingScreenConfigRedirect.Install(_harmony);
                 if (_betterOrganisationInstalled && !_boUiPatchInstalled && _harmony != null)
                     _boUiPatchInstalled = BetterOrganisationChestPanelCompat.Install(_harmony);
-                Bridge.Refresh(force: false);
-                if (_betterOrganisationInstalled) BetterOrganisationRules.Refresh(force: false);
+                Bridge.Refresh(forceSummary: false);
+                if (_betterOrganisationInstalled) BetterOrganisationRules.Refresh(forceSummary: false);
             }
             catch (Exception ex)
             {
@@ -296,7 +296,7 @@ namespace CybeRo
 
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(ModGuid);
             // Rules are restored only when Better Organisation was present to bind them.
             if (_betterOrganisationInstalled)
                 BetterOrganisationRules.RestoreAll();
