@@ -53,6 +53,7 @@ namespace Solbero
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Refresh()
         {
+            _picking.gameObject.SetActive(true);
             Populate(BuildChoices(_container, ""));
             Remeasure();
         }
