@@ -29,21 +29,16 @@ public static class World
         Chest = AddChest("piece_chest_wood", new Vector3(0f, 0f, 4f));
     }
 
-    public static Drawer AddDrawer(string name, Vector3 position)
-    {
-        var piece = new GameObject(name);
-        piece.transform.position = position;
-        piece.AddComponent<ZNetView>();
-        piece.AddComponent<Piece>();
-        return piece.AddComponent<Drawer>();
-    }
+    public static Drawer AddDrawer(string name, Vector3 position) => AddPiece(name, position).AddComponent<Drawer>();
 
-    public static Container AddChest(string name, Vector3 position)
+    public static Container AddChest(string name, Vector3 position) => AddPiece(name, position).AddComponent<Container>();
+
+    private static GameObject AddPiece(string name, Vector3 position)
     {
         var piece = new GameObject(name);
         piece.transform.position = position;
         piece.AddComponent<ZNetView>();
         piece.AddComponent<Piece>();
-        return piece.AddComponent<Container>();
+        return piece;
     }
 }

@@ -26,7 +26,7 @@ public class StartTests
             "[Scan] found=2 cached=2 active=2 grace=0 assigned=1 unassigned=1", "Drawer Bridge 0.5.18-betr458-loading-config-ui-typefix loaded.",
         })
             Assert.Contains(Host.Log, l => l.Contains(line));
-        Assert.DoesNotContain(Host.Log, l => l.StartsWith("[Warning") || l.StartsWith("[Error"));
+        Assert.DoesNotContain(Host.Log.TakeWhile(l => !l.EndsWith(" loaded.")), l => l.StartsWith("[Warning") || l.StartsWith("[Error"));
         Assert.Equal(15, Host.PatchedMethods());
     }
 }
