@@ -35,9 +35,7 @@ public class ApiTests
     [Fact]
     public void AddRaisesTheDrawerCountAndItsPublishedAmount()
     {
-        var stone = World.AddDrawer("piece_drawer_stone_add", new Vector3(40f, 0f, 0f));
-        stone.Deposit("Stone", 10, true);
-        Host.Wait(0.5f);
+        var stone = Host.BridgedDrawer("piece_drawer_stone_add", new Vector3(40f, 0f, 0f), "Stone", 10);
 
         Snapshot(stone).Add(5, 1);
 
@@ -48,9 +46,7 @@ public class ApiTests
     [Fact]
     public void AddRefusesEachInvalidDeposit()
     {
-        var drawer = World.AddDrawer("piece_drawer_refusals_add", new Vector3(44f, 0f, 0f));
-        drawer.Deposit("Stone", 10, true);
-        Host.Wait(0.5f);
+        var drawer = Host.BridgedDrawer("piece_drawer_refusals_add", new Vector3(44f, 0f, 0f), "Stone", 10);
         var stone = Snapshot(drawer);
 
         Assert.Contains("ZNetView is invalid", Assert.Throws<InvalidOperationException>(() => new ItemDrawers_API.Drawer(null).Add(1, 1)).Message);
@@ -67,9 +63,7 @@ public class ApiTests
     [Fact]
     public void RemoveLowersTheDrawerCountAndItsPublishedAmount()
     {
-        var resin = World.AddDrawer("piece_drawer_resin_remove", new Vector3(48f, 0f, 0f));
-        resin.Deposit("Resin", 10, true);
-        Host.Wait(0.5f);
+        var resin = Host.BridgedDrawer("piece_drawer_resin_remove", new Vector3(48f, 0f, 0f), "Resin", 10);
 
         Snapshot(resin).Remove(4);
 
@@ -80,9 +74,7 @@ public class ApiTests
     [Fact]
     public void RemoveRefusesEachInvalidWithdrawal()
     {
-        var drawer = World.AddDrawer("piece_drawer_refusals_remove", new Vector3(52f, 0f, 0f));
-        drawer.Deposit("Resin", 3, true);
-        Host.Wait(0.5f);
+        var drawer = Host.BridgedDrawer("piece_drawer_refusals_remove", new Vector3(52f, 0f, 0f), "Resin", 3);
         var resin = Snapshot(drawer);
 
         Assert.Contains("ZNetView is invalid", Assert.Throws<InvalidOperationException>(() => new ItemDrawers_API.Drawer(null).Remove(1)).Message);

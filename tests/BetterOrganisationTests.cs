@@ -66,9 +66,7 @@ public class BetterOrganisationTests
     public void ADrawerForTheItemInARecentRangeBeatsTheBoChestAndChangedRulesCountAfterARefresh()
     {
         var chest = BoChest(c => c.Links.Add("wood"));
-        var drawer = World.AddDrawer("piece_drawer_near_bo", chest.transform.position + new Vector3(0f, 0f, 2f));
-        drawer.Deposit("Wood", 1, true);
-        Host.Wait(0.5f);
+        Host.BridgedDrawer("piece_drawer_near_bo", chest.transform.position + new Vector3(0f, 0f, 2f), "Wood", 1);
 
         ItemDrawers_API.AllDrawersInRange(chest.transform.position, 5f);
         Assert.Equal(int.MaxValue, ChestSortRules.Precision(chest, "$item_wood"));

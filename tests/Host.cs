@@ -31,8 +31,23 @@ public static class Host
 
     public static IEnumerable<string> Log => BepInEx.Logging.Logger.Lines;
 
-    /// <summary>The entry that the plugin bound, as a user edits it in the config file.</summary>
-    public static ConfigEntry<bool> Setting(string section, string key) => Plugin.Config.Bind(section, key, true, "");
+    /// <summary>Runs the action with a setting that the plugin bound turned off, as a user turns it off in the config file.</summary>
+    public static void WithSettingOff(string section, string key, System.Action action)
+    {
+        ConfigEntry<bool> setting = Plugin.Config.Bind(section, key, true, "");
+        setting.Value = false;
+        try { action(); }
+        finally { setting.Value = true; }
+    }
+
+    /// <summary>A drawer holding the item, bridged by the plugin's next scan.</summary>
+    public static BetrValheim.Drawers.Drawer BridgedDrawer(string name, Vector3 position, string item, int amount)
+    {
+        var drawer = Example.World.AddDrawer(name, position);
+        drawer.Deposit(item, amount, true);
+        Wait(0.5f);
+        return drawer;
+    }
 
     /// <summary>Runs one frame that advances the game clock by this many seconds.</summary>
     public static void Wait(float seconds) => PlayerLoop.RunFrame(seconds);

@@ -35,19 +35,14 @@ public class SolberoPatchTests
         Host.Call(empty, "TryCollectFromAnother");
         Assert.Equal(3, empty.Carried);
 
-        var setting = Host.Setting("Caretaker", "Deliver before collecting more");
-        setting.Value = false;
-        try { Host.Call(carrying, "TryCollectFromAnother"); }
-        finally { setting.Value = true; }
+        Host.WithSettingOff("Caretaker", "Deliver before collecting more", () => Host.Call(carrying, "TryCollectFromAnother"));
         Assert.Equal(8, carrying.Carried);
     }
 
     [Fact]
     public void CaretakerPutsCargoAwayAfterStallingOrBeingBlockedWithinReach()
     {
-        var drawer = World.AddDrawer("piece_drawer_caretaker", new Vector3(0f, 0f, 60f));
-        drawer.Deposit("Wood", 1, true);
-        Host.Wait(0.5f);
+        var drawer = Host.BridgedDrawer("piece_drawer_caretaker", new Vector3(0f, 0f, 60f), "Wood", 1);
         var stalled = Settler(new Vector3(0f, 0f, 70f));
         var job = new CaretakerJob(2, drawer.gameObject);
         job.Take("Wood", 5);
@@ -75,10 +70,7 @@ public class SolberoPatchTests
         Host.Call(moving, "Pursue", walker);
         Assert.Equal((8, 2, 2), (drawer.Count, blockedFar.Carried, moving.Carried));
 
-        var setting = Host.Setting("Caretaker", "Deposit when stuck near storage");
-        setting.Value = false;
-        try { Host.Call(blockedFar, "Pursue", Settler(new Vector3(0f, 0f, 61f), blocked: true)); }
-        finally { setting.Value = true; }
+        Host.WithSettingOff("Caretaker", "Deposit when stuck near storage", () => Host.Call(blockedFar, "Pursue", Settler(new Vector3(0f, 0f, 61f), blocked: true)));
         Assert.Equal(2, blockedFar.Carried);
     }
 
@@ -104,10 +96,7 @@ public class SolberoPatchTests
         Assert.Equal(other, zdo.GetZDOID("inn_station_claim"));
 
         until = zdo.GetLong("inn_station_claim_until");
-        var setting = Host.Setting("Networking", "Reduce station claim renewals");
-        setting.Value = false;
-        try { StationClaim.Renew(station, other, 30f); }
-        finally { setting.Value = true; }
+        Host.WithSettingOff("Networking", "Reduce station claim renewals", () => StationClaim.Renew(station, other, 30f));
         Assert.NotEqual(until, zdo.GetLong("inn_station_claim_until"));
     }
 
@@ -127,15 +116,12 @@ public class SolberoPatchTests
         settler.transform.position = new Vector3(103f, 0f, 0f);
         Assert.False(ItemDrawerBridge.CanReach(settler, drawer.gameObject, 4f));
 
-        var setting = Host.Setting("Drawer Movement", "Use chest reach and standing positions");
-        setting.Value = false;
-        try
+        Host.WithSettingOff("Drawer Movement", "Use chest reach and standing positions", () =>
         {
             Assert.True(ItemDrawerBridge.CanReach(settler, drawer.gameObject, 4f));
             settler.transform.position = new Vector3(110f, 0f, 0f);
             settler.Approach(drawer.gameObject, 4f, false);
             Assert.Equal(4f, Distance(settler, drawer), 3);
-        }
-        finally { setting.Value = true; }
+        });
     }
 }
