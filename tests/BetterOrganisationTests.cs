@@ -126,6 +126,8 @@ public class BetterOrganisationTests
         Assert.Equal("Override: Storage Rules managed by Better Organisation", note.GetComponent<Text>().text);
         Assert.Equal("Open Better Organisation", button.GetComponentInChildren<Text>().text);
         Assert.Equal(note.transform.GetSiblingIndex() + 1, button.transform.GetSiblingIndex());
+        panel.Refresh();
+        Assert.Equal(note.transform.GetSiblingIndex() + 1, button.transform.GetSiblingIndex());
         Assert.Equal(1f, ((LayoutElement)Host.Field(panel, "_slack")).flexibleHeight);
 
         panel.Open(World.Chest);

@@ -234,9 +234,12 @@ namespace CybeRo {
                             note.SetActive(true);
                             changed = true;
                         }
-                        // Inserting at the picker's index pushes the picker down by one, so the
-                        // note takes the place the picker occupied.
+                        // The note takes the picker's place, ahead of the button. Moving an object
+                        // closes the gap it leaves, so each compat object above the picker lowers
+                        // the index by one.
                         int index = picking.GetSiblingIndex();
+                        if (note.transform.GetSiblingIndex() < picking.GetSiblingIndex()) index--;
+                        if (button != null && button.transform.GetSiblingIndex() < picking.GetSiblingIndex()) index--;
                         if (note.transform.GetSiblingIndex() != index) {
                             note.transform.SetSiblingIndex(index);
                             changed = true;
@@ -256,10 +259,12 @@ namespace CybeRo {
                             changed = true;
                         }
                         // The button goes directly under the note, clamped to the last child
-                        // index. For example, with 5 children and the note at index 4, the result
-                        // is min(5, 4) = 4. Without a note, the button takes the picker's slot.
+                        // index. A button above the note moves the note up when it leaves, so the
+                        // note's own index is then the slot under it. Without a note, the button
+                        // takes the picker's slot.
+                        int below = button.transform.GetSiblingIndex() < note?.transform.GetSiblingIndex() ? 0 : 1;
                         int index = note != null
-                            ? Math.Min(note.transform.GetSiblingIndex() + 1, Math.Max(0, column.childCount - 1))
+                            ? Math.Min(note.transform.GetSiblingIndex() + below, Math.Max(0, column.childCount - 1))
                             : picking.GetSiblingIndex();
                         if (button.transform.GetSiblingIndex() != index) {
                             button.transform.SetSiblingIndex(index);
