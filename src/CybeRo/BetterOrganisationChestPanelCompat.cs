@@ -258,13 +258,11 @@ namespace CybeRo {
                             button.SetActive(true);
                             changed = true;
                         }
-                        // The button goes directly under the note, clamped to the last child
-                        // index. A button above the note moves the note up when it leaves, so the
-                        // note's own index is then the slot under it. Without a note, the button
-                        // takes the picker's slot.
-                        int below = button.transform.GetSiblingIndex() < note?.transform.GetSiblingIndex() ? 0 : 1;
+                        // The button goes directly under the note. A button above the note moves
+                        // the note up when it leaves, so the note's own index is then the slot
+                        // under it. Without a note, the button takes the picker's slot.
                         int index = note != null
-                            ? Math.Min(note.transform.GetSiblingIndex() + below, Math.Max(0, column.childCount - 1))
+                            ? note.transform.GetSiblingIndex() + (button.transform.GetSiblingIndex() < note.transform.GetSiblingIndex() ? 0 : 1)
                             : picking.GetSiblingIndex();
                         if (button.transform.GetSiblingIndex() != index) {
                             button.transform.SetSiblingIndex(index);
