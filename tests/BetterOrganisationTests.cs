@@ -133,6 +133,7 @@ public class BetterOrganisationTests
         panel.Open(World.Chest);
 
         Assert.Equal((true, 3, false, false), (picking.gameObject.activeSelf, grid.childCount, note.activeSelf, button.activeSelf));
+        Assert.Equal(-1f, ((LayoutElement)Host.Field(panel, "_slack")).flexibleHeight);
     }
 
     [Fact]

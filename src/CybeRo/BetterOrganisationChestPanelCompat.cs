@@ -287,6 +287,13 @@ namespace CybeRo {
                         button.SetActive(false);
                         changed = true;
                     }
+                    // A managed pass hid the picker and made the slack flexible. Both are undone,
+                    // with -1 as the layout's unset flexible height.
+                    if (!picking.gameObject.activeSelf) {
+                        picking.gameObject.SetActive(true);
+                        SetSlackFlexible(panel, -1f);
+                        changed = true;
+                    }
                 }
 
                 if (changed) {

@@ -53,7 +53,6 @@ namespace Solbero
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Refresh()
         {
-            _picking.gameObject.SetActive(true);
             Populate(BuildChoices(_container, ""));
             Remeasure();
         }
