@@ -260,10 +260,11 @@ namespace CybeRo {
                         }
                         // The button goes directly under the note. A button above the note moves
                         // the note up when it leaves, so the note's own index is then the slot
-                        // under it. Without a note, the button takes the picker's slot.
+                        // under it. Without a note, the button takes the picker's slot, one lower
+                        // when it already stands above the picker.
                         int index = note != null
                             ? note.transform.GetSiblingIndex() + (button.transform.GetSiblingIndex() < note.transform.GetSiblingIndex() ? 0 : 1)
-                            : picking.GetSiblingIndex();
+                            : picking.GetSiblingIndex() - (button.transform.GetSiblingIndex() < picking.GetSiblingIndex() ? 1 : 0);
                         if (button.transform.GetSiblingIndex() != index) {
                             button.transform.SetSiblingIndex(index);
                             changed = true;
