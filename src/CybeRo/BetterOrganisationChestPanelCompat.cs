@@ -92,10 +92,10 @@ namespace CybeRo {
                 Type.EmptyTypes, null);
             _resize = panelType.GetMethod("Resize", InstanceAny, null,
                 Type.EmptyTypes, null);
-            var choCategories = AppDomain.CurrentDomain.GetAssemblies()
+            var chestCategories = AppDomain.CurrentDomain.GetAssemblies()
                 .FirstOrDefault(a => string.Equals(a.GetName().Name, "ChestCategories",
                     StringComparison.OrdinalIgnoreCase));
-            var boUiType = choCategories?.GetType("ChestCategories.UI.ModUi", false);
+            var boUiType = chestCategories?.GetType("ChestCategories.UI.ModUi", false);
             _boUiInstance = boUiType?.GetProperty("Instance",
                 BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
             _boGui = boUiType?.GetProperty("Gui", InstanceAny);

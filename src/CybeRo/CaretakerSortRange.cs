@@ -24,11 +24,11 @@ internal static class CaretakerSortRange
     /// </summary>
     internal static bool Install(HarmonyLib.Harmony harmony)
     {
-        var game = System.AppDomain.CurrentDomain.GetAssemblies()
+        var solbero = System.AppDomain.CurrentDomain.GetAssemblies()
             .FirstOrDefault(a => string.Equals(a.GetName().Name, "Solbero", System.StringComparison.OrdinalIgnoreCase));
-        var job = game?.GetType("Solbero.Jobs.CaretakerJob", throwOnError: false);
-        var controller = game?.GetType("Solbero.SettlerController", throwOnError: false);
-        var ai = game?.GetType("Solbero.SettlerAI", throwOnError: false);
+        var job = solbero?.GetType("Solbero.Jobs.CaretakerJob", throwOnError: false);
+        var controller = solbero?.GetType("Solbero.SettlerController", throwOnError: false);
+        var ai = solbero?.GetType("Solbero.SettlerAI", throwOnError: false);
         if (job == null || controller == null || ai == null) return false;
 
         _chore = job.GetField("_chore", Any);

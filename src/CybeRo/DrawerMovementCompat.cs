@@ -23,10 +23,10 @@ internal static class DrawerMovementCompat
     {
         // Later calls return at once so the patches are never applied twice.
         if (_installed) return true;
-        var game = AppDomain.CurrentDomain.GetAssemblies()
+        var solbero = AppDomain.CurrentDomain.GetAssemblies()
             .FirstOrDefault(a => string.Equals(a.GetName().Name, "Solbero", StringComparison.OrdinalIgnoreCase));
-        var controller = game?.GetType("Solbero.SettlerController", throwOnError: false);
-        var bridge = game?.GetType("Solbero.ItemDrawerBridge", throwOnError: false);
+        var controller = solbero?.GetType("Solbero.SettlerController", throwOnError: false);
+        var bridge = solbero?.GetType("Solbero.ItemDrawerBridge", throwOnError: false);
         if (controller == null || bridge == null) return false;
 
         var approach = controller.GetMethod("Approach", Any, null,
