@@ -55,13 +55,13 @@ namespace CybeRo
             if (zdo == null || zdo.GetZDOID("inn_station_claim") != __1) return true;
 
             long until = zdo.GetLong("inn_station_claim_until", 0L);
-            long limit = DateTime.UtcNow.Ticks;
-            // Lease seconds become ticks at 10,000,000 per second, then two thirds are taken. A 30
-            // s lease gives 200,000,000 ticks, i.e. 20 s.
-            long threshold = (long)(__2 * 10000000f * 0.6666666666666666d);
+            long now = DateTime.UtcNow.Ticks;
+            // Lease seconds become ticks, then two thirds are taken. A 30 s lease gives
+            // 200,000,000 ticks, i.e. 20 s.
+            long threshold = (long)(__2 * TimeSpan.TicksPerSecond * 0.6666666666666666d);
             // Renews once the lease has expired or at most two thirds remain. With a 30 s lease,
             // nothing is sent during the first 10 s.
-            return until <= limit || until - limit <= threshold;
+            return until <= now || until - now <= threshold;
         }
     }
 }
