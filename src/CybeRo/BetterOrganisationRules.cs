@@ -92,15 +92,15 @@ internal static class BetterOrganisationRules
         Type chestRules = solbero?.GetType("Solbero.ChestSortRules", false);
         if (chestRules == null) return false;
 
-        const BindingFlags s =
+        const BindingFlags staticAny =
             BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
         Type[] one = { typeof(Container) };
         Type[] two = { typeof(Container), typeof(string) };
-        MethodInfo configured = chestRules.GetMethod("IsConfigured", s, null, one, null);
-        MethodInfo kinds = chestRules.GetMethod("KindsOf", s, null, one, null);
-        MethodInfo items = chestRules.GetMethod("ReadItems", s, null, one, null);
-        MethodInfo accepts = chestRules.GetMethod("Accepts", s, null, two, null);
-        MethodInfo precision = chestRules.GetMethod("Precision", s, null, two, null);
+        MethodInfo configured = chestRules.GetMethod("IsConfigured", staticAny, null, one, null);
+        MethodInfo kinds = chestRules.GetMethod("KindsOf", staticAny, null, one, null);
+        MethodInfo items = chestRules.GetMethod("ReadItems", staticAny, null, one, null);
+        MethodInfo accepts = chestRules.GetMethod("Accepts", staticAny, null, two, null);
+        MethodInfo precision = chestRules.GetMethod("Precision", staticAny, null, two, null);
 
         // Return types are checked as well as names, so a changed signature disables matching
         // instead of patching a different overload. The error is logged only once.
