@@ -52,8 +52,8 @@ static class Bridge {
             ?? DrawerType.GetMethods(Any).FirstOrDefault(m => m.Name == "Withdraw" && m.ReturnType == typeof(int) && ParametersAre(m, typeof(int)));
 
         // Looks for "_nview" first, then "m_nview", each as a field or a property.
-        NviewMember = DrawerType.GetField("_nview", Any) as MemberInfo ?? DrawerType.GetProperty("_nview", Any) as MemberInfo;
-        if (NviewMember == null) NviewMember = DrawerType.GetField("m_nview", Any) as MemberInfo ?? DrawerType.GetProperty("m_nview", Any) as MemberInfo;
+        NviewMember = DrawerType.GetField("_nview", Any) as MemberInfo ?? DrawerType.GetProperty("_nview", Any);
+        if (NviewMember == null) NviewMember = DrawerType.GetField("m_nview", Any) as MemberInfo ?? DrawerType.GetProperty("m_nview", Any);
 
         Plugin.Log.LogInfo("[Bind] BetrValheim drawer type: " + DrawerType.FullName);
         Plugin.Log.LogInfo("[Bind] ItemName: " + Describe(ItemNameProp));
@@ -500,9 +500,8 @@ static class Bridge {
             throw new InvalidOperationException("ItemDrawers API Add: drawer changed from '" + snapshotPrefab + "' to '" + prefab + "'.");
         if (quality != 1) throw new InvalidOperationException($"ItemDrawers API Add: BetrValheim drawer cannot represent quality {quality}.");
 
-        int reportedFree = GetFreeSpace(real);
         // A negative reported free space is treated as 0.
-        int free = Math.Max(0, reportedFree);
+        int free = Math.Max(0, GetFreeSpace(real));
         if (free < amount) throw new InvalidOperationException($"ItemDrawers API Add: requested {amount}, free space is {free}.");
 
         if (Plugin.DetailedLogging.Value) Plugin.Log.LogInfo($"[ADD->] prefab='{prefab}' amount={amount} quality={quality} count={GetCount(real)} free={free}");
